@@ -12,11 +12,12 @@ public class LauncherTests {
  /// <summary>Acts on the newest open form once the dialog that is about to open is showing.</summary>
  static void OnShown(Action<Form> act) { var timer = new Timer { Interval = 200, Enabled = true }; timer.Tick += delegate { timer.Dispose(); act(Application.OpenForms[Application.OpenForms.Count - 1]); }; }
 
- [Fact] public void SelectStartsInEnglishAndRemembersIt() {
-  using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\SolleDex\AutoUpdate")) key.SetValue("ClientLanguage", "th");
+ [Fact] public void SelectPicksEnglishAndRemembersIt() {
+  string preference = (string)typeof(LaunchLanguage).GetField("PreferenceKey", BindingFlags.Static | BindingFlags.NonPublic).GetRawConstantValue();
+  using (RegistryKey key = Registry.CurrentUser.CreateSubKey(preference)) key.SetValue("ClientLanguage", "th");
   OnShown(form => { form.Controls.OfType<RadioButton>().Single(r => r.Text.StartsWith("English")).Checked = true; ((Button)form.AcceptButton).PerformClick(); });
   Assert.Equal("en", LaunchLanguage.Select(false));
-  using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\SolleDex\AutoUpdate")) Assert.Equal("en", key.GetValue("ClientLanguage"));
+  using (RegistryKey key = Registry.CurrentUser.OpenSubKey(preference)) Assert.Equal("en", key.GetValue("ClientLanguage"));
  }
 
  [Fact] public void NoticeAnswersNoToEnterAndEscape() {
