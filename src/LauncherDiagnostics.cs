@@ -54,7 +54,7 @@ internal static class LauncherDiagnostics {
  /// Once a game exit snapshot has been written, later errors are still logged but do not overwrite
  /// the status file.
  /// </summary>
- internal static void Failure(string stage, Exception error) { if(error==null){Record("ERROR stage="+stage+" exception=unknown"); Snapshot("ERROR "+stage,0,"");return;} Win32Exception win=error as Win32Exception; Record("ERROR stage="+stage+" exception="+error.GetType().Name+" hresult=0x"+error.HResult.ToString("X8")+(win==null?"":" win32="+win.NativeErrorCode)+" message="+error.Message+" stack="+(error.StackTrace??"unavailable")); if(!specificGameExit) Snapshot("ERROR "+stage,0,error.GetType().Name+" hresult=0x"+error.HResult.ToString("X8")+" message="+(error.Message.Length>500?error.Message.Substring(0,500):error.Message)); }
+ internal static void Failure(string stage, Exception error) { if(error==null){Record("ERROR stage="+stage+" exception=unknown"); if(!specificGameExit) Snapshot("ERROR "+stage,0,"");return;} Win32Exception win=error as Win32Exception; Record("ERROR stage="+stage+" exception="+error.GetType().Name+" hresult=0x"+error.HResult.ToString("X8")+(win==null?"":" win32="+win.NativeErrorCode)+" message="+error.Message+" stack="+(error.StackTrace??"unavailable")); if(!specificGameExit) Snapshot("ERROR "+stage,0,error.GetType().Name+" hresult=0x"+error.HResult.ToString("X8")+" message="+(error.Message.Length>500?error.Message.Substring(0,500):error.Message)); }
  /// <summary>
  /// The handle is refused if the file has more than one hard link or carries the reparse point
  /// attribute (0x400).
