@@ -96,8 +96,8 @@ static class ProgramSharingPreference {
  /// </summary>
  static string RegistryPath { get {
   int session; using(System.Diagnostics.Process process=System.Diagnostics.Process.GetCurrentProcess()) session=process.SessionId;
-  string domain=SessionField(session,5), name=SessionField(session,7); if(string.IsNullOrEmpty(domain)) throw new System.IO.IOException("Windows session user is unavailable");
-  System.Security.Principal.NTAccount account=string.IsNullOrEmpty(name)?new System.Security.Principal.NTAccount(domain):new System.Security.Principal.NTAccount(name,domain);
+  string userName=SessionField(session,5), domainName=SessionField(session,7); if(string.IsNullOrEmpty(userName)) throw new System.IO.IOException("Windows session user is unavailable");
+  System.Security.Principal.NTAccount account=string.IsNullOrEmpty(domainName)?new System.Security.Principal.NTAccount(userName):new System.Security.Principal.NTAccount(domainName,userName);
   System.Security.Principal.SecurityIdentifier user=(System.Security.Principal.SecurityIdentifier)account.Translate(typeof(System.Security.Principal.SecurityIdentifier));
   using(System.Security.Principal.WindowsIdentity current=System.Security.Principal.WindowsIdentity.GetCurrent())
    return user.Equals(current.User)?PreferenceRoot:PreferenceRoot+@"\Players\"+user.Value;
