@@ -3,11 +3,11 @@ internal sealed class LauncherWindowLease : System.IDisposable {
     private readonly System.Threading.EventWaitHandle activate;
     internal bool Owner { get; private set; }
     internal LauncherWindowLease(string root) {
-        string h;
+        string hash;
         // Normalized so every spelling of one folder yields the same name.
-        using (System.Security.Cryptography.SHA256 d = System.Security.Cryptography.SHA256.Create()) h = System.BitConverter.ToString(d.ComputeHash(System.Text.Encoding.Unicode.GetBytes(System.IO.Path.GetFullPath(root).TrimEnd('\\', '/').ToLowerInvariant()))).Replace("-", "");
-        mutex = new System.Threading.Mutex(false, "Local\\AlvaTraLauncherUi-" + h);
-        activate = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, "Local\\AlvaTraLauncherFocus-" + h);
+        using (System.Security.Cryptography.SHA256 sha256 = System.Security.Cryptography.SHA256.Create()) hash = System.BitConverter.ToString(sha256.ComputeHash(System.Text.Encoding.Unicode.GetBytes(System.IO.Path.GetFullPath(root).TrimEnd('\\', '/').ToLowerInvariant()))).Replace("-", "");
+        mutex = new System.Threading.Mutex(false, "Local\\AlvaTraLauncherUi-" + hash);
+        activate = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, "Local\\AlvaTraLauncherFocus-" + hash);
         // Abandoned means the last holder exited without releasing; this wait still grants
         // ownership.
         try { Owner = mutex.WaitOne(0); }
