@@ -16,7 +16,7 @@ internal static class LauncherDiagnostics {
  /// An inherited session id is reused only if it is exactly 12 lowercase hex characters, so child
  /// processes log under the parent's run. Otherwise a new id is cut from a GUID.
  /// </summary>
- static string Session() { string s=Environment.GetEnvironmentVariable("ALVATRA_LOG_SESSION"); return s!=null && Regex.IsMatch(s,"^[a-f0-9]{12}$") ? s : Guid.NewGuid().ToString("N").Substring(0,12); }
+ static string Session() { string inherited=Environment.GetEnvironmentVariable("ALVATRA_LOG_SESSION"); return inherited!=null && Regex.IsMatch(inherited,"^[a-f0-9]{12}$") ? inherited : Guid.NewGuid().ToString("N").Substring(0,12); }
  /// <summary>
  /// This is 64-bit FNV-1a over both bytes of each UTF-16 char, after lowering ASCII letters and
  /// turning '/' into '\'. So "C:/Game" and "c:\game" hash alike, but only ASCII is case-folded.
