@@ -57,9 +57,9 @@ internal static class LauncherDiagnostics {
  internal static void Failure(string stage, Exception error) { if(error==null){Record("ERROR stage="+stage+" exception=unknown"); if(!specificGameExit) Snapshot("ERROR "+stage,0,"");return;} Win32Exception win=error as Win32Exception; Record("ERROR stage="+stage+" exception="+error.GetType().Name+" hresult=0x"+error.HResult.ToString("X8")+(win==null?"":" win32="+win.NativeErrorCode)+" message="+error.Message+" stack="+(error.StackTrace??"unavailable")); if(!specificGameExit) Snapshot("ERROR "+stage,0,error.GetType().Name+" hresult=0x"+error.HResult.ToString("X8")+" message="+(error.Message.Length>500?error.Message.Substring(0,500):error.Message)); }
  /// <summary>
  /// The handle is refused if the file has more than one hard link or carries the reparse point
- /// attribute (0x400).
+ /// attribute.
  /// </summary>
- static SafeFileHandle Open(string path) { SafeFileHandle handle=CreateFile(path,0x84,0x3,IntPtr.Zero,4,0x200080,IntPtr.Zero); FileInfoNative info; if(handle.IsInvalid||!GetFileInformationByHandle(handle,out info)||info.Links!=1||(info.Attributes&0x400)!=0){handle.Dispose();return null;} return handle; }
+ static SafeFileHandle Open(string path) { SafeFileHandle handle=CreateFile(path,0x84,0x3,IntPtr.Zero,4,0x200080,IntPtr.Zero); FileInfoNative info; if(handle.IsInvalid||!GetFileInformationByHandle(handle,out info)||info.Links!=1||(info.Attributes&(uint)FileAttributes.ReparsePoint)!=0){handle.Dispose();return null;} return handle; }
  /// <summary>
  /// SafePath runs again after CreateDirectory because creating folders can change the path chain.
  /// The named mutex serializes writers across processes, and after 500 ms the entry is dropped. An
